@@ -1,0 +1,8 @@
+namespace Service.Device
+{
+    public enum CardType
+    {
+        CREDIT = 1,
+        STORED_VALUE = 2,
+    }
+}

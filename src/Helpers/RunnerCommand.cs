@@ -1,0 +1,11 @@
+using System;
+
+namespace Service.Device.Helpers
+{
+    public class RunnerCommand
+    {
+        public DateTime LastRun { get; set; }
+        public TimeSpan Interval { get; set; }
+        public iSerialCommand SerialCommand { get; set; }
+    }
+}

@@ -1,0 +1,10 @@
+using System;
+using System.Drawing;
+
+namespace Service.Device
+{
+    public interface ICamera : IDevice
+    {
+        event EventHandler<Bitmap> FrameChanged;
+    }
+}

@@ -1,0 +1,9 @@
+namespace Service.Device
+{
+    public interface IEmvReader : IDevice
+    {
+        bool IsNFCEnabled();
+        void StartEmv(decimal cartTotal);
+        void StopEmv();
+    }
+}

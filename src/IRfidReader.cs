@@ -1,0 +1,9 @@
+using System;
+
+namespace Service.Device
+{
+    public interface IRfidReader : IDevice
+    {
+        event EventHandler<string> BadgeScanned;
+    }
+}

@@ -1,0 +1,8 @@
+namespace Service.Device
+{
+    public interface IUcb : IDevice
+    {
+        IUcbResponse SubmitCommand(IUcbCommand command);
+
+    }
+}

@@ -1,0 +1,58 @@
+namespace Service.Device
+{
+    public enum UCBEventTypes
+    {
+        EVENT_NULL = 0,
+        EVENT_POWER_UP = 1,
+        EVENT_DOOR_OPEN = 2,
+        EVENT_DOOR_CLOSE = 3,
+        EVENT_AUDIT_READOUT = 4,
+        EVENT_COIN_IN_CASHBOX = 5,
+        EVENT_COIN_IN_TUBE = 6,
+        EVENT_COIN_OUT = 7,
+        EVENT_COIN_PAYOUT = 8,
+        EVENT_COIN_REJECT = 9,
+        EVENT_BILL_IN = 10,
+        EVENT_BILL_ESCROW = 11,
+        EVENT_BILL_OUT = 12,
+        EVENT_BILL_REJECT = 13,
+        EVENT_CARD_IN = 14,
+        EVENT_CARD_REVALUE_LIMIT = 15,
+        EVENT_CARD_OUT = 16,
+        EVENT_SELECTION_START = 17,
+        EVENT_SELECTION_OK = 18,
+        EVENT_SELECTION_FAILED = 19,
+        EVENT_ESCROW = 20,
+        EVENT_ASK_CHANGE = 21,
+        EVENT_TOKEN_IN_CASHBOX = 22,
+        EVENT_TOKEN_IN_TUBE = 23,
+        EVENT_TOKEN_IN = 24,
+        EVENT_TOKEN_ESCROW = 25,
+        EVENT_FORCE_ESCROW = 26,
+        EVENT_STACKER_FULL = 27,
+        EVENT_SELECTION_WIN = 28,
+        EVENT_BILL_RECYCLE = 29,
+        EVENT_BILL_MANUAL_FILL_RECYCLE = 30,
+        EVENT_BILL_MANUAL_DISPENSE = 31,
+        EVENT_BILL_TRANSFER_RECYCLE = 32,
+        EVENT_HEALTH_TIMEOUT_ON = 33,
+        EVENT_HEALTH_TIMEOUT_OFF = 34,
+        EVENT_SELECTION_UNAVAIL = 35,
+        EVENT_BILL_PAYOUT = 36,
+        EVENT_PROGRAMMING_OPTION_SAVING = 37,
+    }
+
+    public enum UcbMachineStatus
+    {
+        READY,
+        READY_EXACT_CHANGE,
+        SELECTION_START_MOTOR_START_MOVING,
+        SELECTION_OK,
+        SELECTION_FAILED,
+        SELECTION_LOCKED,
+        SELECTION_NOT_AVAILABLE,
+        SELECTION_ISUFFICIENT_FUNDS,
+        PROGRAMMING_MODE,
+        UNKNOWN
+    }
+}
