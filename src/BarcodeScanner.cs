@@ -39,14 +39,14 @@ namespace Service.Device
                         break;
                     default:
                         device = new MockBarcodeScanner();
-                        logger.Error(deviceService.CreateDeviceServiceAlert(nameof(DeviceAlert), $"{nameof(BarcodeScanner)} ConfigFailure - Configuration unrecognized {deviceName}"));
+                        logger.Error(deviceService.CreateDeviceServiceAlert(nameof(IDevice.DeviceAlert), $"{nameof(BarcodeScanner)} ConfigFailure - Configuration unrecognized {deviceName}"));
                         break;
                 }
             }
             catch (Exception e)
             {
                 device = new MockBarcodeScanner();
-                logger.Error(e, deviceService.CreateDeviceServiceAlert(nameof(DeviceAlert), $"{nameof(BarcodeScanner)} Failure - Failed to initialize"));
+                logger.Error(e, deviceService.CreateDeviceServiceAlert(nameof(IDevice.DeviceAlert), $"{nameof(BarcodeScanner)} Failure - Failed to initialize"));
             }
 
             return device;

@@ -1,11 +1,9 @@
-using Emgu.Util;
 using NLog;
 using Service.Configuration.Enums;
 using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
-using System.ServiceModel.Dispatcher;
 using System.Threading.Tasks;
 using System.Timers;
 

@@ -1,5 +1,4 @@
 using Service.Language;
-using Service.Language.Enums;
 using NLog;
 using System;
 using System.Collections.Generic;

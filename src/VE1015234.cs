@@ -82,8 +82,8 @@ namespace Service.Device
 
             // First find all available devices
             var devices = DeviceService.FindPnPDevice(
-                propertyName: "DeviceID",
-                propertyValue: "FTDIBUS\\VID_0403+PID_6001+VESB1A\\0000");
+                name: "DeviceID",
+                searchValue: "FTDIBUS\\VID_0403+PID_6001+VESB1A\\0000");
 
             // No match throws, and so does a match without a usable Port. The SensorBoard factory
             // catches both and falls back to the mock.

@@ -233,8 +233,6 @@ namespace Service.Device
 
         public void Transmit(byte[] data)
         {
-            data = new byte[] { (byte)'H', (byte)'e', (byte)'l', (byte)'l', (byte)'o', (byte)' ', (byte)'W', (byte)'o', (byte)'r', (byte)'l', (byte)'d', (byte)'!' }; // Hello world!
-
             if (data?.Length > 0)
             {
                 vmc_instance.socket.transmit(data, 0, data.Length);

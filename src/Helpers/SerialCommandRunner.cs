@@ -204,7 +204,7 @@ namespace Service.Device.Helpers
 
     }
 
-    public abstract class SerialCommand
+    public abstract class SerialCommand : iSerialCommand
     {
         private Logger logger = LogManager.GetCurrentClassLogger();
         private System.Timers.Timer timer = new System.Timers.Timer();

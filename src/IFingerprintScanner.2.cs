@@ -1,9 +1,0 @@
-using System;
-
-namespace Service.Device
-{
-    public interface IFingerprintScanner : IDevice
-    {
-        event EventHandler<FingerprintData> FingerprintScanned;
-    }
-}
