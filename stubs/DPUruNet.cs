@@ -33,7 +33,6 @@ namespace DPUruNet
 
         public enum CapturePriority
         {
-            DP_PRIORITY_COOPERATIVE,
             DP_PRIORITY_EXCLUSIVE,
         }
 
@@ -174,7 +173,7 @@ namespace DPUruNet
             Status.Status = Constants.ReaderStatuses.DP_STATUS_BUSY;
             Task.Run(() =>
             {
-                while (!cts.IsCancellationRequested)
+                while (!cts.Token.WaitHandle.WaitOne(100))
                 {
                     string file = FolderExists() ? Directory.GetFiles(folder).FirstOrDefault() : null;
                     if (file != null)
@@ -190,7 +189,6 @@ namespace DPUruNet
                         });
                         return;
                     }
-                    cts.Token.WaitHandle.WaitOne(100);
                 }
             });
             return Constants.ResultCode.DP_SUCCESS;

@@ -49,7 +49,7 @@ namespace Service.Device.Tests
             string address = deviceService.GetIpAddress();
 
             Assert.True(address == "NOT CONNECTED" || IPAddress.Parse(address).AddressFamily == AddressFamily.InterNetwork);
-            Assert.Equal(OperatingSystem.IsWindows() ? deviceService.GetTeamViewerId() : 0, deviceService.GetTeamViewerId());
+            Assert.Equal(0, deviceService.GetTeamViewerId());
         }
 
         [Fact]

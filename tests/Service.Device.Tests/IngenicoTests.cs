@@ -15,8 +15,11 @@ namespace Service.Device.Tests
         private readonly List<CardReadErrorTypes> errors = new List<CardReadErrorTypes>();
         private IngenicoUC285 reader;
 
-        /// <summary>The pinpad's reports waiting on the port are taken in when Start connects.</summary>
-        private IngenicoUC285 Start(TestConfiguration config, string waiting = "P01_PINPADSTATUS=01\n")
+        /// <summary>
+        /// The pinpad's reports waiting on the port are taken in when Start connects; a status
+        /// other than "00" leaves the status monitor idle after its first query.
+        /// </summary>
+        private IngenicoUC285 Start(TestConfiguration config, string waiting = "")
         {
             config.Set(SettingNames.DEVICES_MAGNETICSTRIPEREADER, magneticStripeReaderTypes.INGENICOUC285);
             Environment.SetEnvironmentVariable("PNP_DEVICES", $@"USBVCOM\VID_0B00&PID_0057\0001|Ingenico iUC285 ({port.PortName})");
@@ -30,8 +33,9 @@ namespace Service.Device.Tests
             }
             reader.CardRead += (sender, card) => { lock (cards) cards.Add(card); };
             reader.CardReadError += (sender, error) => { lock (errors) errors.Add(error); };
-            port.Write(waiting);
+            port.WriteWaiting("P01_PINPADSTATUS=01\n" + waiting);
             reader.Start();
+            Assert.True(port.WaitFor("M11_STATUS\n"));
             return reader;
         }
 
@@ -156,7 +160,6 @@ namespace Service.Device.Tests
             Start(new TestConfiguration());
 
             Send("P01_PINPADSTATUS=18", "M09_CARD_STATUS", "9F06=A0000000041010", "M117_GET_TAG_EMV");
-            Assert.True(port.WaitFor("M11_STATUS\n"));
             Assert.False(Wait.Until(() => cards.Count > 0, 300));
             Send("P01_PINPADSTATUS=06", "M09_CARD_STATUS");
 

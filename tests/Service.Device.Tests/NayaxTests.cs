@@ -30,7 +30,7 @@ namespace Service.Device.Tests
             terminal.SessionBegin += (sender, e) => sessions++;
             deviceService.DeviceServiceAlert += (sender, alert) => { lock (alerts) alerts.Add(alert); };
             deviceService.AddDevice(terminal);
-            port.Write("link.onReady 4321CBA\nvend.onReady\n");
+            port.WriteWaiting("link.onReady 4321CBA\nvend.onReady\n");
             deviceService.StartAll();
             Assert.True(Wait.Until(() => terminal.Status()));
         }

@@ -139,6 +139,13 @@ namespace Service.Device.Tests
             write(device, bytes, bytes.Length);
         }
 
+        /// <summary>Writes lines and returns once they wait on the program's side of the pair.</summary>
+        public void WriteWaiting(string text)
+        {
+            Write(text);
+            Assert.True(Wait.Until(() => ioctl(program, FIONREAD, out int waiting) == 0 && waiting >= text.Length));
+        }
+
         private void ReadDevice()
         {
             var buffer = new byte[4096];
@@ -194,5 +201,8 @@ namespace Service.Device.Tests
         private static extern long write(int fd, byte[] buffer, long count);
         [DllImport("libc")]
         private static extern int close(int fd);
+        private const ulong FIONREAD = 0x541B;
+        [DllImport("libc")]
+        private static extern int ioctl(int fd, ulong request, out int count);
     }
 }
