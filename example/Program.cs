@@ -81,10 +81,16 @@ namespace Service.Device.Example
             IRfidReader badgeReader = RfidReader.Factory(config, deviceService);
             badgeReader.BadgeScanned += (sender, badge) => Console.WriteLine($"BadgeScanned: {badge}");
 
+            ISensorBoard sensorBoard = SensorBoard.Factory(config, deviceService);
+            if (sensorBoard is VE1015234 board)
+            {
+                board.PropertyChanged += (sender, e) => Console.WriteLine($"CurrentDoorState: {board.CurrentDoorState}");
+            }
+
             var devices = new IDevice[]
             {
                 scanner, validator, camera, CastlesTerminal.Factory(config, deviceService), fingerprints, cardReader, terminal,
-                badgeReader, SensorBoard.Factory(config, deviceService), UCB.Factory(config, deviceService)
+                badgeReader, sensorBoard, UCB.Factory(config, deviceService)
             };
             foreach (IDevice device in devices)
             {

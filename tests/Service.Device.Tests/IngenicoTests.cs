@@ -106,7 +106,7 @@ namespace Service.Device.Tests
 
             reader.MsrFallbackEnabled = false;
             Swipe("", returnCode: "1", bitmap: "Q");
-            Swipe("5454545454545454=25126010000");
+            Swipe("5454545454545454=25122010000");
             Assert.True(Wait.Until(() => cards.Count == 3));
             Assert.Equal(FallBackStatus.CHIP_FAILED_PREV_SUCCESS, cards[2].Fallback);
 
