@@ -68,15 +68,7 @@ namespace Service.Device.Tests
         [Fact]
         public void DiscoveryFindsThePortWhenNoneIsSetAndStopClosesIt()
         {
-            Environment.SetEnvironmentVariable("PNP_DEVICES", $"USB\\VID_0BED&PID_1101\\0001|MEI Bill Validator ({port.PortName})");
-            try
-            {
-                Start("");
-            }
-            finally
-            {
-                Environment.SetEnvironmentVariable("PNP_DEVICES", null);
-            }
+            port.Discovered(@"USB\VID_0BED&PID_1101\0001", () => { Start(""); return validator; });
             Assert.True(validator.Status());
             Assert.True(port.WaitFor("AutoStack True\n"));
 

@@ -22,15 +22,8 @@ namespace Service.Device.Tests
         private IngenicoUC285 Start(TestConfiguration config, string waiting = "")
         {
             config.Set(SettingNames.DEVICES_MAGNETICSTRIPEREADER, magneticStripeReaderTypes.INGENICOUC285);
-            Environment.SetEnvironmentVariable("PNP_DEVICES", $@"USBVCOM\VID_0B00&PID_0057\0001|Ingenico iUC285 ({port.PortName})");
-            try
-            {
-                reader = (IngenicoUC285)MagneticStripeReader.Factory(config, new DeviceService(), new TestLanguage());
-            }
-            finally
-            {
-                Environment.SetEnvironmentVariable("PNP_DEVICES", null);
-            }
+            reader = (IngenicoUC285)port.Discovered(@"USBVCOM\VID_0B00&PID_0057\0001",
+                () => MagneticStripeReader.Factory(config, new DeviceService(), new TestLanguage()));
             reader.CardRead += (sender, card) => { lock (cards) cards.Add(card); };
             reader.CardReadError += (sender, error) => { lock (errors) errors.Add(error); };
             port.WriteWaiting("P01_PINPADSTATUS=01\n" + waiting);

@@ -15,21 +15,13 @@ namespace Service.Device.Tests
         private readonly DeviceService deviceService = new DeviceService();
         private IDevice device;
 
-        private T Discover<T>(string deviceId, Func<TestConfiguration, T> factory, TestConfiguration config) where T : IDevice
+        private T Discover<T>(string deviceId, Func<T> create) where T : IDevice
         {
-            Environment.SetEnvironmentVariable("PNP_DEVICES", $"{deviceId}|USB Serial Device ({port.PortName})");
-            try
-            {
-                T found = factory(config);
-                device = found;
-                deviceService.AddDevice(found);
-                deviceService.StartAll();
-                return found;
-            }
-            finally
-            {
-                Environment.SetEnvironmentVariable("PNP_DEVICES", null);
-            }
+            T found = port.Discovered(deviceId, create);
+            device = found;
+            deviceService.AddDevice(found);
+            deviceService.StartAll();
+            return found;
         }
 
         [Theory]
@@ -39,7 +31,7 @@ namespace Service.Device.Tests
         public void ScannerRaisesEachBarcodeOnceWithinTwoSeconds(barcodeScannerTypes kind, string deviceId, Type type)
         {
             var config = new TestConfiguration().Set(SettingNames.DEVICES_BARCODESCANNER, kind);
-            IBarcodeScanner scanner = Discover(deviceId, c => BarcodeScanner.Factory(c, deviceService), config);
+            IBarcodeScanner scanner = Discover(deviceId, () => BarcodeScanner.Factory(config, deviceService));
             var barcodes = new List<string>();
             scanner.BarcodeScanned += (sender, barcode) => { lock (barcodes) barcodes.Add(barcode); };
 
@@ -69,7 +61,7 @@ namespace Service.Device.Tests
         private VE1015234 StartSensorBoard()
         {
             var config = new TestConfiguration().Set(SettingNames.DEVICES_SENSORBOARD, sensorBoardTypes.VE1015234);
-            return (VE1015234)Discover(@"FTDIBUS\VID_0403+PID_6001+VESB1A\0000", c => SensorBoard.Factory(c, deviceService), config);
+            return (VE1015234)Discover(@"FTDIBUS\VID_0403+PID_6001+VESB1A\0000", () => SensorBoard.Factory(config, deviceService));
         }
 
         [Fact]

@@ -113,6 +113,20 @@ namespace Service.Device.Tests
             new Thread(ReadDevice) { IsBackground = true }.Start();
         }
 
+        /// <summary>Creates a device while discovery (PNP_DEVICES) lists deviceId on this port.</summary>
+        public T Discovered<T>(string deviceId, Func<T> create)
+        {
+            Environment.SetEnvironmentVariable("PNP_DEVICES", $"{deviceId}|USB Serial Device ({PortName})");
+            try
+            {
+                return create();
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("PNP_DEVICES", null);
+            }
+        }
+
         public string Received
         {
             get
