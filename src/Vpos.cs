@@ -118,8 +118,8 @@ namespace Service.Device
             // notifications find timedOut already false and are only logged.
             if (timedOut)
             {
-                nayaxOnReady.Set();
                 timedOut = false;
+                nayaxOnReady.Set();
             }
         }
 

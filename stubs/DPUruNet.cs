@@ -1,9 +1,10 @@
 /*
  * Stand-in for DigitalPersona's DPUruNet (the U.are.U 4500 fingerprint reader), which no package
  * registry serves. One reader is attached while the folder named by the environment variable
- * DPURUNET_READER exists. After CaptureAsync, the next file put into that folder is a finger on
- * the reader: On_Captured is raised on another thread with the file's bytes as the Fid (a good
- * capture when it has any bytes, else a failed one), and the file is removed.
+ * DPURUNET_READER exists. After CaptureAsync the reader keeps capturing until CancelCapture (or
+ * Dispose), its status DP_STATUS_BUSY meanwhile: each file put into that folder is a finger on the
+ * reader, one after another: On_Captured is raised on another thread with the file's bytes as the
+ * Fid (a good capture when it has any bytes, else a failed one), and the file is removed.
  * FeatureExtraction.CreateFmdFromFid makes the Fmd from the Fid's bytes (a SHA-256 digest).
  */
 using System;
@@ -175,19 +176,17 @@ namespace DPUruNet
             {
                 while (!cts.Token.WaitHandle.WaitOne(100))
                 {
-                    string file = FolderExists() ? Directory.GetFiles(folder).FirstOrDefault() : null;
+                    string file = FolderExists() ? Directory.GetFiles(folder).OrderBy(name => name, StringComparer.Ordinal).FirstOrDefault() : null;
                     if (file != null)
                     {
                         byte[] bytes = File.ReadAllBytes(file);
                         File.Delete(file);
-                        Status.Status = Constants.ReaderStatuses.DP_STATUS_READY;
                         On_Captured?.Invoke(new CaptureResult
                         {
                             ResultCode = bytes.Length > 0 ? Constants.ResultCode.DP_SUCCESS : Constants.ResultCode.DP_FAILURE,
                             Quality = bytes.Length > 0 ? Constants.CaptureQuality.GOOD : Constants.CaptureQuality.NO_FINGER,
                             Data = new Fid(bytes)
                         });
-                        return;
                     }
                 }
             });

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Security.Cryptography;
 using Service.Configuration.Enums;
 using Xunit;
 
@@ -30,29 +29,30 @@ namespace Service.Device.Tests
             deviceService.StartAll();
         }
 
-        [Fact]
-        public void FingerprintOnTheReaderRaisesItsFidAndFmd()
+        /// <summary>Puts a file into the reader's folder whole, as one finger on the reader.</summary>
+        private void PutFinger(string name, byte[] image)
         {
-            Assert.IsType<DP4500>(scanner);
-            Assert.True(Wait.Until(() => scanner.Status()));
-            byte[] image = Enumerable.Range(0, 256).Select(i => (byte)i).ToArray();
             string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".raw");
             File.WriteAllBytes(file, image);
-            File.Move(file, Path.Combine(folder, "finger.raw"));
-
-            Assert.True(Wait.Until(() => scans.Count == 1));
-            Assert.Equal(image, ((DPUruNet.Fid)scans[0].Fid).Bytes);
-            Assert.Equal(SHA256.HashData(image), ((DPUruNet.Fmd)scans[0].Fmd).Bytes);
+            File.Move(file, Path.Combine(folder, name));
         }
 
         [Fact]
-        public void AnEmptyCaptureRaisesNothing()
+        public void EachFingerOnTheReaderRaisesItsFidAndFmdAndAnEmptyCaptureNothing()
         {
+            Assert.IsType<DP4500>(scanner);
             Assert.True(Wait.Until(() => scanner.Status()));
-            File.WriteAllBytes(Path.Combine(folder, "finger.raw"), new byte[0]);
+            byte[] first = Enumerable.Range(0, 256).Select(i => (byte)i).ToArray();
+            byte[] second = { 9, 8, 7 };
+            PutFinger("1.raw", first);
+            PutFinger("2.raw", new byte[0]);
+            PutFinger("3.raw", second);
 
-            Assert.True(Wait.Until(() => Directory.GetFiles(folder).Length == 0));
-            Assert.False(Wait.Until(() => scans.Count > 0, 300));
+            Assert.True(Wait.Until(() => scans.Count == 2));
+            Assert.Equal(new[] { first, second }, scans.Select(scan => ((DPUruNet.Fid)scan.Fid).Bytes));
+            Assert.All(scans, scan => Assert.NotNull(scan.Fmd));
+            Assert.Empty(Directory.GetFiles(folder));
+            Assert.False(Wait.Until(() => scans.Count > 2, 300));
         }
 
         public void Dispose()

@@ -15,8 +15,9 @@ namespace Service.Device.Tests
         private readonly List<DeviceAlertArgs> alerts = new List<DeviceAlertArgs>();
         private INayaxTerminal terminal;
         private int sessions;
+        private int softReboots;
 
-        /// <summary>The terminal's ready reports wait on the port before Start, as after a power-up.</summary>
+        /// <summary>The terminal reports ready after Start, as a real terminal does when it comes up: no timeout follows.</summary>
         private void StartReady()
         {
             var config = new TestConfiguration()
@@ -30,9 +31,12 @@ namespace Service.Device.Tests
             terminal.SessionBegin += (sender, e) => sessions++;
             deviceService.DeviceServiceAlert += (sender, alert) => { lock (alerts) alerts.Add(alert); };
             deviceService.AddDevice(terminal);
-            port.WriteWaiting("link.onReady 4321CBA\nvend.onReady\n");
+            terminal.SoftReboot += (sender, e) => softReboots++;
             deviceService.StartAll();
+            Assert.True(port.WaitFor("start\n"));
+            port.Write("link.onReady 4321CBA\nvend.onReady\n");
             Assert.True(Wait.Until(() => terminal.Status()));
+            Assert.False(Wait.Until(() => alerts.Count > 0 || softReboots > 0, 300));
         }
 
         [Fact]
