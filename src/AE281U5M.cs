@@ -279,7 +279,7 @@ namespace Service.Device
 
         public void CashPayment(string CashAmount)
         {
-            if (!String.IsNullOrEmpty(CashAmount))
+            if (!String.IsNullOrEmpty(CashAmount) && Int32.TryParse(CashAmount, out int denomination))
             {
                 logger.Info("Manual Cash Entry: " + CashAmount);
 
@@ -287,7 +287,7 @@ namespace Service.Device
                 new BillValidatorEventArgs()
                 {
                     DocumentType = DocumentType.Bill.ToString(),
-                    Denomination = Int32.Parse(CashAmount)
+                    Denomination = denomination
                 });
             }
             else

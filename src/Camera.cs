@@ -118,6 +118,9 @@ namespace Service.Device
                         propertyBag.Read("FriendlyName", ref temp, System.IntPtr.Zero);
                         cams.Add((string)temp);
 
+                        System.Runtime.InteropServices.Marshal.ReleaseComObject(comObj);
+                        comObj = null;
+                        System.Runtime.InteropServices.Marshal.ReleaseComObject(devMon[0]);
                     }
                 }
             }
@@ -133,6 +136,10 @@ namespace Service.Device
                     comObj = null;
                 }
 
+                if (enumMon != null)
+                {
+                    System.Runtime.InteropServices.Marshal.ReleaseComObject(enumMon);
+                }
                 enumMon = null;
                 devMon = null;
             }
@@ -194,10 +201,12 @@ namespace Service.Device
         {
             videoCapture.Retrieve(frame);
 
-            if (frame.Bitmap != null)
+            // Each read of Bitmap makes a new bitmap, so it is read once
+            Bitmap bitmap = frame.Bitmap;
+            if (bitmap != null)
             {
                 lastFrame = DateTime.Now;
-                FrameChanged?.Invoke(this, frame.Bitmap);
+                FrameChanged?.Invoke(this, bitmap);
 
                 if (alertSent)
                 {

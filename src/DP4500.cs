@@ -137,7 +137,7 @@ namespace Service.Device
             bool status = false;
             if (reader != null)
             {
-                status = reader.Status == null || reader.Status.Status != Constants.ReaderStatuses.DP_STATUS_READY;
+                status = reader.Status != null && (reader.Status.Status == Constants.ReaderStatuses.DP_STATUS_READY || reader.Status.Status == Constants.ReaderStatuses.DP_STATUS_BUSY);
             }
             return status;
         }

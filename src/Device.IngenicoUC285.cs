@@ -205,7 +205,9 @@ namespace Service.Device
         private void RunStatusMonitor()
         {
             //Analysis to determine why terminal temporarily goes offline has yet to dereify the problem. Single threaded explaination is not present.
-            while (!cts.IsCancellationRequested)
+            //The loop keeps the token it started with: after the restart below, only the new monitor runs.
+            CancellationToken token = cts.Token;
+            while (!token.IsCancellationRequested)
             {
                 // Check to see if communication went away. throws an (un-identified) Exception and status = blank.
                 string status = GetStatus();
@@ -220,7 +222,7 @@ namespace Service.Device
                     logger.Info("Ingenico iUC285 - Status is Offline, re-enable card swipes");
                     EnableCardSwipes();
                 }
-                cts.Token.WaitHandle.WaitOne(new TimeSpan(0, 5, 0));
+                token.WaitHandle.WaitOne(new TimeSpan(0, 5, 0));
             }
         }
 
@@ -252,7 +254,7 @@ namespace Service.Device
         {
             try
             {
-                cts.Cancel();
+                cts?.Cancel();
                 RBA_API.ProcessMessage(MESSAGE_ID.M00_STATUS);
                 RBA_API.Disconnect();
                 logger.Info("The Ingenico iUC285 was successfully stopped");
@@ -366,12 +368,13 @@ namespace Service.Device
                                 }
                                 //EMV without encrypted track data, need to process the unencrypted, specifically for credit cards.
                                 //ParameterSet 23 elements P23_UNENC_DATA_SALE (Track 1), P23_MAG_T2_SALE (Track 2), P23_MAG_T3_SALE (Track 3)
+                                cd.Track2 ??= cd.Track2Masked;
 
                                 int eqpos = cd.Track2.IndexOf("=");
                                 if (eqpos > -1)
                                 {
                                     //Exception handling due to traffic accident sv.
-                                    if (cd.Track2.Length >= eqpos + 7)
+                                    if (cd.Track2.Length >= eqpos + 8)
                                     {
                                         //Result is ';'+MaskedPAN+'='+2-byteExpiration+3-byteServicseCode+'?'
                                         cd.Brand = cardBrandLookup.Where(x => cd.Track2.StartsWith(x.Key)).Select(x => x.Value).FirstOrDefault() ?? "UNKNOWN";
@@ -661,7 +664,7 @@ namespace Service.Device
             string emvNFCEnabledResult = RBA_API.GetParam(PARAMETER_ID.P61_ELEMENT_VALUE);
 
             //value "9" = non-nfc mode.  
-            return emvNFCEnabledResult == "9";
+            return emvNFCEnabledResult != "9";
         }
 
         public void StartEmv(decimal amount)

@@ -63,11 +63,11 @@ namespace Service.Device {
                     devices = searcher
                         .Get()
                         .Cast<ManagementObject>()
-                        .Where(p => p.GetPropertyValue(name).ToString().Contains(searchValue))
+                        .Where(p => p.GetPropertyValue(name)?.ToString().Contains(searchValue) == true)
                         .ToList()
                         .Select(p => {
                             var x = p.Properties.Cast<PropertyData>().ToDictionary(pd => pd.Name, pd => pd.Value);
-                            Match match = Regex.Match(x["Caption"]?.ToString(), @"COM(\d+)", RegexOptions.IgnoreCase);
+                            Match match = Regex.Match(x["Caption"]?.ToString() ?? string.Empty, @"COM(\d+)", RegexOptions.IgnoreCase);
                             string comPortValue = string.Empty;
                             if (match.Success) {
                                 comPortValue = match.Value;
@@ -93,7 +93,7 @@ namespace Service.Device {
             }
             return Dns.GetHostEntry(Dns.GetHostName()).AddressList
                 .FirstOrDefault(ip => ip.AddressFamily == AddressFamily.InterNetwork)
-                .ToString();
+                ?.ToString() ?? "NOT CONNECTED";
         }
 
         public long GetTeamViewerId() {

@@ -31,6 +31,9 @@ namespace Service.Device
         private DateTime lastBarcodeScanned = DateTime.MinValue;
         private TimeSpan timeoutBetweenScans = new TimeSpan(0, 0, 2);
 
+        // A barcode can arrive over several reads; its text is kept here until its line end comes
+        private string received = string.Empty;
+
         #endregion
 
         public Jadak()
@@ -111,10 +114,12 @@ namespace Service.Device
             {
                 //Get the serial port buffer
                 byte[] buffer = ASCIIEncoding.ASCII.GetBytes(sp.ReadExisting());
+                received += ASCIIEncoding.ASCII.GetString(buffer);
 
-                if (buffer.Length > 0)
+                if (buffer.Length > 0 && received.EndsWith("\r\n"))
                 {
-                    var barcode = ASCIIEncoding.ASCII.GetString(buffer).Replace("\r\n", string.Empty);
+                    var barcode = received.Replace("\r\n", string.Empty);
+                    received = string.Empty;
                     var currentScannedTime = DateTime.Now;
                     logger.Info($"The Jadak Barcode Scanner read: {barcode} @ {currentScannedTime.ToLongDateString()}");
 

@@ -35,6 +35,9 @@ namespace Service.Device
         private DateTime lastBarcodeScanned = DateTime.MinValue;
         private TimeSpan timeoutBetweenScans = new TimeSpan(0, 0, 2);
 
+        // A barcode can arrive over several reads; its text is kept here until its line end comes
+        private string received = string.Empty;
+
         #endregion
 
         public Motorola()
@@ -61,6 +64,10 @@ namespace Service.Device
                             }
                         }
                     }
+                }
+                else
+                {
+                    throw new Exception($"Motorola/Symbol Barcode Scanner detected, unable to determine COM port, please reconnect the device");
                 }
             }
             else
@@ -155,7 +162,13 @@ namespace Service.Device
                 // Read the data the scanner gives back 
                 byte[] data = new byte[serialPort.BytesToRead];
                 serialPort.Read(data, 0, data.Length);
-                string barcode = Encoding.ASCII.GetString(data).Replace("\r\n", string.Empty);
+                received += Encoding.ASCII.GetString(data);
+                if (!received.EndsWith("\r\n"))
+                {
+                    return;
+                }
+                string barcode = received.Replace("\r\n", string.Empty);
+                received = string.Empty;
                 var currentScannedTime = DateTime.Now;
                 logger.Info($"The Motorola/Symbol Barcode Scanner read: {barcode} @ {currentScannedTime.ToLongDateString()}");
 

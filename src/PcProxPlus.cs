@@ -148,7 +148,7 @@ namespace Service.Device
         {
             logger.Info($"RfidReader PcProxPlus - Stopping PcProxPlus");
             // Cancelling ends Worker's loop at its next check; the USB link is left connected.
-            cts.Cancel();
+            cts?.Cancel();
         }
     }
 }

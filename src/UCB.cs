@@ -737,7 +737,7 @@ namespace Service.Device
                         Status = VEUcb.ParseMachineStatus(arr[0] != null ? arr[0].Substring(1, 1) : null),
                         Credit = Convert.ToDecimal(credit) / (decimal)100
                     };
-                    if (arr[2] != null &&  arr[2].Contains("S"))
+                    if (arr.Length > 2 && arr[2] != null &&  arr[2].Contains("S"))
                     {
                         response.SecondaryStatus = VEUcb.ParseMachineStatus(arr[2] != null ? arr[2].Substring(1, 1) : null);
                     }

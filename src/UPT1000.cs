@@ -70,7 +70,7 @@ namespace Service.Device
 
         public override void Stop()
         {
-            serialCommandRunner.Stop();
+            serialCommandRunner?.Stop();
             if (sp.IsOpen)
             {
                 try

@@ -148,17 +148,21 @@ namespace Service.Device
             // decimal addition, and a null map returns the raw readings.
             Dictionary<int, decimal?> calibrated = new();
 
-            foreach (var kvp in temperatures)
+            // The receive handler writes a whole frame's readings under the same lock
+            lock (temperatures)
             {
-                decimal? value = kvp.Value;
-
-                //combine the calibration offset that was passed in and the current temperature
-                if (value != null && offsets != null && offsets.ContainsKey(kvp.Key))
+                foreach (var kvp in temperatures)
                 {
-                    value = value + offsets[kvp.Key];
-                }
+                    decimal? value = kvp.Value;
 
-                calibrated.Add(kvp.Key, value);
+                    //combine the calibration offset that was passed in and the current temperature
+                    if (value != null && offsets != null && offsets.ContainsKey(kvp.Key))
+                    {
+                        value = value + offsets[kvp.Key];
+                    }
+
+                    calibrated.Add(kvp.Key, value);
+                }
             }
 
             return calibrated;
@@ -187,7 +191,7 @@ namespace Service.Device
                 catch (Exception e)
                 {
                     logger.Error(e, "VE Sensor Board - Error when attempting to poll SensorBoard - exiting poller");
-                    // Any write failure ends the poller permanently; nothing here starts it again.
+                    // Any write failure ends the poller; only Stop and Start again start a new one.
                     break;
                 }
             }
@@ -200,12 +204,18 @@ namespace Service.Device
             sp.DataReceived += new SerialDataReceivedEventHandler(SerialPort_DataReceived);
 
             // The handler is attached before the port opens. The poller starts only if Open
-            // succeeds; an open failure is logged and leaves Status false.
+            // succeeds; an open failure is logged and leaves Status false. A poller that has
+            // already run (Start after Stop) cannot start again, so a new one gets a new token.
             if (!sp.IsOpen)
             {
                 try
                 {
                     sp.Open();
+                    if (poller.Status != TaskStatus.Created)
+                    {
+                        cts = new CancellationTokenSource();
+                        poller = new(action: (x) => SensorBoardPoller(), state: cts.Token, creationOptions: TaskCreationOptions.LongRunning);
+                    }
                     poller.Start();
                 }
                 catch (UnauthorizedAccessException ex)
@@ -384,11 +394,14 @@ namespace Service.Device
             CurrentDoorState = !IsBitSet(buffer[11], 0);
 
             // Write temperature state changes
-            SetTemperatureState(1, new byte[] { buffer[1], buffer[2] });
-            SetTemperatureState(2, new byte[] { buffer[3], buffer[4] });
-            SetTemperatureState(3, new byte[] { buffer[5], buffer[6] });
-            SetTemperatureState(4, new byte[] { buffer[7], buffer[8] });
-            SetTemperatureState(5, new byte[] { buffer[9], buffer[10] });
+            lock (temperatures)
+            {
+                SetTemperatureState(1, new byte[] { buffer[1], buffer[2] });
+                SetTemperatureState(2, new byte[] { buffer[3], buffer[4] });
+                SetTemperatureState(3, new byte[] { buffer[5], buffer[6] });
+                SetTemperatureState(4, new byte[] { buffer[7], buffer[8] });
+                SetTemperatureState(5, new byte[] { buffer[9], buffer[10] });
+            }
         }
 
         private void SetTemperatureState(int temperatureSensorId, byte[] bytes)

@@ -1,5 +1,6 @@
 using NLog;
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO.Ports;
 using System.Linq;
@@ -29,7 +30,7 @@ namespace Service.Device
 
         private byte[] buffer;
         private byte[] temp;
-        private Queue<IUcbCommand> commandQueue;
+        private ConcurrentQueue<IUcbCommand> commandQueue;
         private bool commandComplete;
         private AutoResetEvent commandTimeout;
         private CancellationTokenSource cts;
@@ -38,11 +39,11 @@ namespace Service.Device
         public VEUcb(string serialPort)
         {
             this.cts = new CancellationTokenSource();
-            this.commandQueue = new Queue<IUcbCommand>();
+            this.commandQueue = new ConcurrentQueue<IUcbCommand>();
             this.commandTimeout = new AutoResetEvent(false);
 
             var ports = SerialPort.GetPortNames().ToList();
-            if (SerialPort.GetPortNames().Contains(serialPort.ToUpper()) || String.IsNullOrEmpty(serialPort))
+            if (!String.IsNullOrEmpty(serialPort) && SerialPort.GetPortNames().Contains(serialPort.ToUpper()))
             {
                 logger.Info("VE Universal Control Board detected on port: " + serialPort + ", awaiting Start");
                 this.serialPort = serialPort;
@@ -63,6 +64,8 @@ namespace Service.Device
                 try
                 {
                     sp.Open();
+                    // Stop cancelled the last runner's token; each runner gets a new one
+                    this.cts = new CancellationTokenSource();
                     this.commandRunner = new Task(x => CommandRunner(), cts.Token, TaskCreationOptions.LongRunning);
                     this.commandRunner.Start();
                 }
@@ -107,17 +110,20 @@ namespace Service.Device
 
         private void CommandRunner()
         {
-            while (!cts.IsCancellationRequested)
+            // A command may still be running when Stop and Start make a new token; this runner
+            // keeps to its own, so it ends and the new runner alone goes on.
+            CancellationToken token = cts.Token;
+            while (!token.IsCancellationRequested)
             {
                 if (this.commandQueue.Count > 0)
                 {
-                    if (this.CurrentCommand == null || this.commandComplete)
+                    if ((this.CurrentCommand == null || this.commandComplete) && this.commandQueue.TryDequeue(out IUcbCommand command))
                     {
-                        this.ExecuteCommand(this.commandQueue.Dequeue());
+                        this.ExecuteCommand(command);
                     }
                 }
 
-                cts.Token.WaitHandle.WaitOne(100);
+                token.WaitHandle.WaitOne(100);
             }
         }
 

@@ -13,7 +13,7 @@ namespace Service.Device.Helpers
     public class SerialCommandRunner
     {
         private SerialPort serialPort;
-        private Queue<iSerialCommand> commandQueue;
+        private ConcurrentQueue<iSerialCommand> commandQueue;
         private ConcurrentDictionary<string, RunnerCommand> runners;
         CancellationTokenSource cts;
         private Task commandRunner;
@@ -25,7 +25,7 @@ namespace Service.Device.Helpers
         public SerialCommandRunner(SerialPort serialPort)
         {
             this.serialPort = serialPort;
-            this.commandQueue = new Queue<iSerialCommand>();
+            this.commandQueue = new ConcurrentQueue<iSerialCommand>();
             this.runners = new ConcurrentDictionary<string, RunnerCommand>();
             this.commandTimeout = new AutoResetEvent(false);
             this.commandDelayMs = 100;
@@ -37,9 +37,9 @@ namespace Service.Device.Helpers
             {
                 if (currentCommand == null)
                 {
-                    if (commandQueue.Count > 0)
+                    if (this.commandQueue.TryDequeue(out iSerialCommand command))
                     {
-                        ExecuteCommand(this.commandQueue.Dequeue());
+                        ExecuteCommand(command);
                     }
                     else
                     {
@@ -92,10 +92,12 @@ namespace Service.Device.Helpers
 
         public void SubmitCommand(iSerialCommand command)
         {
-            if (this.currentCommand != null && this.currentCommand.GetTimeout() == 0)
+            // Read once: the runner can complete and clear the current command meanwhile
+            iSerialCommand current = this.currentCommand;
+            if (current != null && current.GetTimeout() == 0)
             {
                 // If command wasn't complete and timeout was set to 0 - interrupted
-                this.currentCommand.Complete(false);
+                current.Complete(false);
             }
 
             this.commandQueue.Enqueue(command);
@@ -135,7 +137,16 @@ namespace Service.Device.Helpers
                 currentCommand.Initialize();
                 if (txMessage != null && txMessage.Length > 0)
                 {
-                    serialPort.Write(txMessage, 0, txMessage.Length);
+                    try
+                    {
+                        serialPort.Write(txMessage, 0, txMessage.Length);
+                    }
+                    catch (Exception ex)
+                    {
+                        // A failed write fails the command, and the runner goes on to the next one
+                        logger.Error(ex, "Command write failed " + serialCommand.GetType().ToString());
+                        serialCommand.Complete(false);
+                    }
                 }
                 commandTimeout.WaitOne();
             }
@@ -259,16 +270,20 @@ namespace Service.Device.Helpers
 
         public void Complete(bool success)
         {
-            if (!this.complete)
+            // The timer and a reply can complete the command at the same time; only the first does
+            lock (completed)
             {
-                this.complete = true;
-                if (timeout > 0)
+                if (!this.complete)
                 {
-                    timer.Elapsed -= Timer_Elapsed;
-                    timer.Stop();
+                    this.complete = true;
+                    if (timeout > 0)
+                    {
+                        timer.Elapsed -= Timer_Elapsed;
+                        timer.Stop();
+                    }
+                    this.CommandComplete?.Invoke(this, success);
+                    completed.Set();
                 }
-                this.CommandComplete?.Invoke(this, success);
-                completed.Set();
             }
         }
 

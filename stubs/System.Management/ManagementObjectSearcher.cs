@@ -2,7 +2,7 @@
  * Stand-in for Windows' device list (System.Management / WMI), used off Windows in place of the
  * real package. A search over Win32_PnPEntity yields one ManagementObject for each entry of the
  * environment variable PNP_DEVICES: entries split by ';', each "DeviceID|Caption", with the
- * properties DeviceID and Caption. Unset or empty: no devices.
+ * properties DeviceID and Caption (null for an entry without "|"). Unset or empty: no devices.
  */
 using System;
 using System.Collections;
@@ -30,7 +30,7 @@ namespace System.Management
                 {
                     string[] parts = entry.Split('|', 2);
                     found.Add(new ManagementObject(new PropertyData("DeviceID", parts[0]),
-                        new PropertyData("Caption", parts.Length > 1 ? parts[1] : string.Empty)));
+                        new PropertyData("Caption", parts.Length > 1 ? parts[1] : null)));
                 }
             }
             return new ManagementObjectCollection(found);

@@ -18,6 +18,7 @@ namespace Service.Device.Tests
             var badges = new List<string>();
             reader.BadgeScanned += (sender, badge) => { lock (badges) badges.Add(badge); };
             Assert.IsType<PcProxPlus>(reader);
+            reader.Stop();
             deviceService.AddDevice(reader);
             deviceService.StartAll();
             try

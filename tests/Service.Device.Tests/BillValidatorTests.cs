@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Service.Configuration.Enums;
 using Xunit;
 
@@ -38,6 +39,11 @@ namespace Service.Device.Tests
             Assert.Equal("Bill", bills[0].DocumentType);
             Assert.Equal(20, bills[0].Denomination);
             Assert.True(port.WaitFor("SetBillValueEnables 1 5 10 20 50 100\n"));
+
+            validator.CashPayment("5.50");
+            validator.CashPayment("five");
+            validator.CashPayment("5");
+            Assert.Equal(new[] { 20, 5 }, bills.Select(bill => bill.Denomination));
         }
 
         [Fact]

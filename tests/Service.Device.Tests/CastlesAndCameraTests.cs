@@ -49,7 +49,7 @@ namespace Service.Device.Tests
         }
 
         [Fact]
-        public void CommandWithoutReplyFailsAtItsTimeoutAndTheNextOneRuns()
+        public void CommandWithoutReplyOrWriteFailsAndTheNextOneRuns()
         {
             StartRunner();
             var silent = new TextCommand("AAAA", 300);
@@ -62,6 +62,17 @@ namespace Service.Device.Tests
             Assert.True(port.WaitFor("AAAABBBB"));
             Assert.Null(silent.GetResponse());
             Assert.Equal(new[] { false }, outcomes);
+
+            // A write to a closed port fails its command at once
+            var unsent = new TextCommand("LOST", 5000);
+            unsent.CommandComplete += (sender, success) => outcomes.Add(success);
+            serialPort.Close();
+            runner.SubmitCommand(unsent);
+            Assert.True(Wait.Until(() => outcomes.Count == 2, 1000));
+            serialPort.Open();
+            runner.SubmitCommand(new TextCommand("CCCC", 300));
+            Assert.True(port.WaitFor("CCCC"));
+            Assert.Equal(new[] { false, false }, outcomes);
         }
 
         [Fact]

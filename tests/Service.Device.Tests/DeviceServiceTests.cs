@@ -56,15 +56,17 @@ namespace Service.Device.Tests
         public void FindPnPDeviceListsMatchesWithTheirPorts()
         {
             Environment.SetEnvironmentVariable("PNP_DEVICES",
-                @"USB\VID_1EAB&PID_1D06\0001|Newland FM430 (COM7);USB\VID_1EAB&PID_1D06\0002|Newland FM430;USB\VID_05E0&PID_1701\0001|Symbol (COM8)");
+                @"USB\VID_1EAB&PID_1D06\0001|Newland FM430 (COM7);USB\VID_1EAB&PID_1D06\0002|Newland FM430;USB\VID_05E0&PID_1701\0001|Symbol (COM8);USB\VID_1EAB&PID_1D06\0003");
             try
             {
                 List<Dictionary<string, object>> found = DeviceService.FindPnPDevice("DeviceID", @"USB\VID_1EAB&PID_1D06");
 
-                Assert.Equal(2, found.Count);
+                Assert.Equal(3, found.Count);
                 Assert.Equal(@"USB\VID_1EAB&PID_1D06\0001", found[0]["DeviceID"]);
                 Assert.Equal("COM7", found[0]["Port"]);
                 Assert.Equal("", found[1]["Port"]);
+                Assert.Equal(("", null), (found[2]["Port"], found[2]["Caption"]));
+                Assert.Equal("COM8", Assert.Single(DeviceService.FindPnPDevice("Caption", "Symbol"))["Port"]);
                 Assert.Empty(DeviceService.FindPnPDevice("DeviceID", @"USB\VID_0C2E&PID_096A"));
                 Assert.Empty(DeviceService.FindPnPDevice("NoSuchProperty", "COM"));
             }

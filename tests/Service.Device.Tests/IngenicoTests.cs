@@ -80,7 +80,7 @@ namespace Service.Device.Tests
         }
 
         [Fact]
-        public void UnencryptedSwipesOnAnEmvReaderFollowTheChipRules()
+        public void UnencryptedSwipesFollowTheChipRules()
         {
             Start(new TestConfiguration(), "P61_ELEMENT_VALUE=4\nP90_RETURN_CODE=0\nP90_KEY=KEYBLOCK\n");
 
@@ -106,6 +106,12 @@ namespace Service.Device.Tests
             Swipe("4111=25");
             Assert.True(Wait.Until(() => errors.Count == 3));
             Assert.Equal(new[] { CardReadErrorTypes.MSR_USE_CHIP, CardReadErrorTypes.EMV_READ_FAILURE, CardReadErrorTypes.MSR_READ_FAILURE }, errors);
+
+            // A reader without EMV gives no key block: the swiped track itself is read
+            Send("P61_ELEMENT_VALUE=1");
+            Swipe("4111111111111111=25121010000");
+            Assert.True(Wait.Until(() => cards.Count == 4));
+            Assert.Equal(("VISA", "4111111111111111=25121010000", null), (cards[3].Brand, cards[3].Track2, cards[3].KeyTransmissionBlock));
         }
 
         [Fact]
@@ -164,7 +170,7 @@ namespace Service.Device.Tests
         public void EmvCheckoutSendsTheAmountInCents()
         {
             Start(new TestConfiguration(), "P61_ELEMENT_VALUE=9\n");
-            Assert.True(reader.IsNFCEnabled());
+            Assert.False(reader.IsNFCEnabled());
 
             reader.StartEmv(4.99m);
             Assert.True(port.WaitFor("P13_AMOUNT=499\nM13_AMOUNT\nP40_DISPLAY=Pay Now\nP40_DEVICES=MSC\nM23_CUST_SELECT_SALE\n"));

@@ -37,7 +37,9 @@ namespace Service.Device.Tests
 
             Assert.IsType(type, scanner);
             Assert.True(scanner.Status());
-            port.Write("0123456789012\r\n");
+            port.Write("0123456");
+            Thread.Sleep(500);
+            port.Write("789012\r\n");
             Assert.True(Wait.Until(() => barcodes.Count == 1));
             port.Write("0987654321098\r\n");
 
@@ -84,6 +86,11 @@ namespace Service.Device.Tests
 
             board.Stop();
             Assert.False(board.Status());
+            Thread.Sleep(200);
+            int polls = port.Received.Length;
+            board.Start();
+            Assert.True(board.Status());
+            Assert.True(Wait.Until(() => port.Received.Length > polls));
         }
 
         [Fact]
