@@ -29,7 +29,7 @@ namespace Service.Device
         public const byte LF = 10;
 
         private byte[] buffer;
-        private byte[] temp;
+        private byte[] nextResponse;
         private ConcurrentQueue<IUcbCommand> commandQueue;
         private bool commandComplete;
         private AutoResetEvent commandTimeout;
@@ -42,7 +42,6 @@ namespace Service.Device
             this.commandQueue = new ConcurrentQueue<IUcbCommand>();
             this.commandTimeout = new AutoResetEvent(false);
 
-            var ports = SerialPort.GetPortNames().ToList();
             if (!String.IsNullOrEmpty(serialPort) && SerialPort.GetPortNames().Contains(serialPort.ToUpper()))
             {
                 logger.Info("VE Universal Control Board detected on port: " + serialPort + ", awaiting Start");
@@ -150,8 +149,6 @@ namespace Service.Device
                 {
                     if (this.CurrentCommand != null && responseComplete(buffer, this.CurrentCommand.Etx))
                     {
-                        var tx = ASCIIEncoding.ASCII.GetString(this.buffer);
-
                         if (this.CurrentCommand.SetResponse(this.buffer))
                         {
                             commandTimeout.Set();
@@ -182,10 +179,10 @@ namespace Service.Device
 
             try
             {
-                if (temp != null)
+                if (nextResponse != null)
                 {
-                    buffer = temp;
-                    temp = null;
+                    buffer = nextResponse;
+                    nextResponse = null;
                 }
                 //Is the entire response contained in this message?
                 if (message[0] == STX && message.Length > 2 &&
@@ -212,8 +209,8 @@ namespace Service.Device
                         Buffer.BlockCopy(message, 0, temporary, buffer.Length, index);
                         this.buffer = temporary;
                         // Save the rest of the message
-                        this.temp = new byte[message.Length - index];
-                        Buffer.BlockCopy(message, index, this.temp, 0, message.Length - index);
+                        this.nextResponse = new byte[message.Length - index];
+                        Buffer.BlockCopy(message, index, this.nextResponse, 0, message.Length - index);
                         returnValue = true;
                     }
                 }
