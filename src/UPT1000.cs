@@ -39,7 +39,7 @@ namespace Service.Device
             {
                 this.comPort = comPort;
                 logger.Info($"{deviceName} configured on existing COM port " + comPort + " - attempting to open");
-                this.sp = new SerialPort(comPort, DefaultBaudRate, Parity.None, DefaultDataBits, StopBits.One);
+                this.sp = new SerialPort(comPort, DefaultBaudRate, DefaultParity, DefaultDataBits, DefaultStopBits);
             }
             else
             {
