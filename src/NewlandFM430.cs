@@ -43,8 +43,8 @@ namespace Service.Device
         public NewlandFM430()
         {
             serialPorts = new List<SerialPort>();
-            const string NewlandFDeviceID = @"USB\VID_1EAB&PID_1D06";
-            var devices = DeviceService.FindPnPDevice("DeviceID", NewlandFDeviceID);
+            const string NewlandFM430DeviceID = @"USB\VID_1EAB&PID_1D06";
+            var devices = DeviceService.FindPnPDevice("DeviceID", NewlandFM430DeviceID);
             if (devices.Any())
             {
                 var deviceports = devices
@@ -80,7 +80,6 @@ namespace Service.Device
         {
             // Setup our cancellation token for use with the continuous DeviceStatus check below
             cts = new CancellationTokenSource();
-            const TaskCreationOptions LongRunning = TaskCreationOptions.LongRunning;
             scheduler = TaskScheduler.Default;
 
             foreach (var serialPort in serialPorts)
@@ -103,7 +102,7 @@ namespace Service.Device
                 }
             }
             // run this in a separate task checking for any change in device status
-            Task.Factory.StartNew(() => StatusPoller(), cts.Token, LongRunning, scheduler);
+            Task.Factory.StartNew(() => StatusPoller(), cts.Token, TaskCreationOptions.LongRunning, scheduler);
         }
         private void StatusPoller()
         {
