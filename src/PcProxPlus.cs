@@ -91,45 +91,45 @@ namespace Service.Device
                 if (getActiveID(35) > 0)
                 {
                     //get serial number of card
-                    byte[] bar = new byte[4];
-                    int iBar;
+                    byte[] idBytes = new byte[4];
+                    int badgeNumber;
 
 
 
                     for (int i = 0; i < 4; i++)
                     {
-                        bar[i] = getActiveID_byte((Int16)i);
+                        idBytes[i] = getActiveID_byte((Int16)i);
                     }
 
                     // The bytes are read by index 0 to 3 and combined by BitConverter, which on
                     // little-endian machines puts byte 0 in the lowest bits.
-                    iBar = BitConverter.ToInt32(bar, 0);
+                    badgeNumber = BitConverter.ToInt32(idBytes, 0);
 
-                    BitArray Bits1 = new(new int[] { iBar }) ;       //bits after 18 are not important
+                    BitArray idBits = new(new int[] { badgeNumber });       //bits after 18 are not important
                    
-                    BitArray Bits2 = new(18) ;
+                    BitArray badgeBits = new(18);
                    
                     
                     // Copies only bits 0 to 17 into an 18-bit array and back into an int, so bits
                     // 18 to 31 become zero. For example, bytes 01 00 04 00 give 0x00040001
                     // (262145); bit 18 is dropped, and the badge number is 1.
-                    for (int i = 0; i < Bits2.Length; i++)
+                    for (int i = 0; i < badgeBits.Length; i++)
                     {
-                        Bits2[i] = Bits1[i];
+                        badgeBits[i] = idBits[i];
                     }
-                    int[] array = new int[1] ;
+                    int[] badgeNumberBuffer = new int[1];
                     
-                    Bits2.CopyTo(array, 0);
+                    badgeBits.CopyTo(badgeNumberBuffer, 0);
                     
-                    iBar = array[0];
+                    badgeNumber = badgeNumberBuffer[0];
 
-                    if (iBar != lastCard)
+                    if (badgeNumber != lastCard)
                     {
-                        lastCard = iBar;
+                        lastCard = badgeNumber;
 
-                        logger.Info($"RfidReader PcProxPlus - Read badge # {iBar}");
+                        logger.Info($"RfidReader PcProxPlus - Read badge # {badgeNumber}");
 
-                        BadgeScanned?.Invoke(this, iBar.ToString());
+                        BadgeScanned?.Invoke(this, badgeNumber.ToString());
                     }
                 }
                 else
