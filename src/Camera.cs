@@ -44,9 +44,8 @@ namespace Service.Device
         /// </summary>
         public static byte[] ShaHash(this Image image)
         {
-            byte[] imageHash = new byte[1];
-            imageHash = (byte[])new ImageConverter().ConvertTo(image, imageHash.GetType());
-            return System.Security.Cryptography.SHA256.Create().ComputeHash(imageHash);
+            byte[] imageBytes = (byte[])new ImageConverter().ConvertTo(image, typeof(byte[]));
+            return System.Security.Cryptography.SHA256.Create().ComputeHash(imageBytes);
         }
 
         public static bool AreEqual(Image imageA, Image imageB)
@@ -98,25 +97,25 @@ namespace Service.Device
                 // Get device enumerator
                 ICreateDevEnum enumDev = (ICreateDevEnum)Activator.CreateInstance(Type.GetTypeFromCLSID(SystemDeviceEnum));
 
-                Guid tmpGuid;
-                Guid tmpGuid2 = VideoInputDevice;
+                Guid propertyBagId;
+                Guid videoInputCategory = VideoInputDevice;
                 // Get video devices
-                enumDev.CreateClassEnumerator(ref tmpGuid2, out enumMon, 0);
+                enumDev.CreateClassEnumerator(ref videoInputCategory, out enumMon, 0);
                 // Get device's property bag interface
-                tmpGuid = typeof(IPropertyBag).GUID;
+                propertyBagId = typeof(IPropertyBag).GUID;
 
                 if (enumMon != null)
                 {
                     while ((enumMon.Next(1, devMon, System.IntPtr.Zero) == 0))
                     {
-                        devMon[0].BindToStorage(null, null, ref tmpGuid, out comObj);
+                        devMon[0].BindToStorage(null, null, ref propertyBagId, out comObj);
                         IPropertyBag propertyBag = (IPropertyBag)comObj;
 
-                        object temp = "";
+                        object friendlyName = "";
 
                         // Read device name
-                        propertyBag.Read("FriendlyName", ref temp, System.IntPtr.Zero);
-                        cams.Add((string)temp);
+                        propertyBag.Read("FriendlyName", ref friendlyName, System.IntPtr.Zero);
+                        cams.Add((string)friendlyName);
 
                         System.Runtime.InteropServices.Marshal.ReleaseComObject(comObj);
                         comObj = null;
