@@ -260,7 +260,7 @@ namespace Service.Device
                 for (int i = 0; i < bills.Length; i++)
                 {
                     // enable only on the accepted denominations
-                    billsEnabled[i] = (acceptableValues.Contains(bills[i].Value)) ? true : false;
+                    billsEnabled[i] = acceptableValues.Contains(bills[i].Value);
                 }
 
                 for (int i = 0; i < billsEnabled.Count(); i++)

@@ -313,8 +313,8 @@ namespace Service.Device
                     response = new FundsResult
                     {
                         Response = resp,
-                        Cash = Convert.ToDecimal(cash) / (decimal)100,
-                        Cashless = Convert.ToDecimal(cashless) / (decimal)100
+                        Cash = Convert.ToDecimal(cash) / 100,
+                        Cashless = Convert.ToDecimal(cashless) / 100
                     };
                 }
                 catch (Exception ex)
@@ -568,9 +568,9 @@ namespace Service.Device
                     response = new PriceResult
                     {
                         Response = resp,
-                        Amount = Convert.ToDecimal(price) / (decimal)100,
-                        Discounted = Convert.ToDecimal(discount) / (decimal)100,
-                        Credit = Convert.ToDecimal(credit) / (decimal)100
+                        Amount = Convert.ToDecimal(price) / 100,
+                        Discounted = Convert.ToDecimal(discount) / 100,
+                        Credit = Convert.ToDecimal(credit) / 100
                     };
                     response.Status = VEUcb.ParseMachineStatus(arr[2] != null ? arr[2].Substring(1, 1) : null);
                 }
@@ -723,10 +723,9 @@ namespace Service.Device
             {
                 try
                 {
-                    string resp = Encoding.ASCII.GetString(this.response);
                     byte[] newResponse = new byte[this.response.Length - 10];
                     Buffer.BlockCopy(this.response, 8, newResponse, 0, this.response.Length - 10);
-                    resp = Encoding.ASCII.GetString(newResponse);
+                    string resp = Encoding.ASCII.GetString(newResponse);
                     string[] arr = resp.Split(';');
                     if (string.IsNullOrEmpty(arr[1]) || !Int32.TryParse(arr[1], out Int32 credit))
                     {
@@ -735,7 +734,7 @@ namespace Service.Device
                     response = new SellResult
                     {
                         Status = VEUcb.ParseMachineStatus(arr[0] != null ? arr[0].Substring(1, 1) : null),
-                        Credit = Convert.ToDecimal(credit) / (decimal)100
+                        Credit = Convert.ToDecimal(credit) / 100
                     };
                     if (arr.Length > 2 && arr[2] != null &&  arr[2].Contains("S"))
                     {
@@ -874,7 +873,7 @@ namespace Service.Device
                     resp = resp.Trim();
                     for (int i = 0; i < resp.Length; i++)
                     {
-                        slaveList[i] = (resp[i] == '1') ? true : false;
+                        slaveList[i] = resp[i] == '1';
                     }
                     response = new SlaveResult
                     {
@@ -932,8 +931,8 @@ namespace Service.Device
                     {
                         Response = resp,
                         Status = VEUcb.ParseMachineStatus(arr[0] != null ? arr[0].Substring(1, 1) : null),
-                        DoorOpen = arr[0] != null && arr[0].Substring(0, 1) == "1" ? true : false,
-                        Credit = Convert.ToDecimal(credit) / (decimal)100
+                        DoorOpen = arr[0] != null && arr[0].Substring(0, 1) == "1",
+                        Credit = Convert.ToDecimal(credit) / 100
                     };
                     for (int i = 2; i < arr.Length; i++)
                     {

@@ -413,10 +413,10 @@ namespace Service.Device
                     // Only ids already in the dictionary are set. The pair is read high byte first
                     // and converted as tenths minus 10: 0x01 0x2C is 300, giving 300 / 10 - 10 =
                     // 20.0. The value 0xFFFF is stored as null.
-                    UInt16 temp = (UInt16)((UInt16)bytes[0] << 8 | (UInt16)bytes[1]);
+                    UInt16 rawTemperature = (UInt16)(bytes[0] << 8 | bytes[1]);
 
-                    if (temp != 0xFFFF)
-                        temperatures[temperatureSensorId] = ((decimal)temp / 10) - 10;    // this is how they ask to perform the conversion for display
+                    if (rawTemperature != 0xFFFF)
+                        temperatures[temperatureSensorId] = ((decimal)rawTemperature / 10) - 10;    // this is how they ask to perform the conversion for display
                     else
                         temperatures[temperatureSensorId] = null;
                 }
